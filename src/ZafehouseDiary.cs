@@ -383,8 +383,22 @@ namespace DiaryEditor
 				return html.ToString();
 			}
 		}
+		/// <summary>
+		/// One line an entry, parent before children, indented two spaces a level.
+		/// </summary>
 		public string GetDiaryAsText() {
-			return "";
+			StringBuilder text = new StringBuilder();
+			AppendEntriesAsText(DiaryEntries, "", text);
+			return text.ToString();
+		}
+		private void AppendEntriesAsText(DiaryEntryList inList, string indent, StringBuilder text) {
+			foreach (DiaryEntry de in inList) {
+				string line = de.ToString();
+				// A composite's ToString is null; its image names stand in its place.
+				if (line == null && de is PhotoDiaryEntry) line = string.Join(", ", ((PhotoDiaryEntry)de).Photos.Keys);
+				text.Append(indent).Append(line).Append(Environment.NewLine);
+				AppendEntriesAsText(de.DiaryEntries, indent + "  ", text);
+			}
 		}
         public void UpdateDiaryXML(ZipStorer diaryZip = null) {
 			// Blood is taken from the old document before it is replaced, then re-attached after
