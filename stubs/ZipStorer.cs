@@ -1,8 +1,6 @@
 // Stand-in for the outside ZipStorer library, which no package registry here serves. It has only
 // the members that src/ZafehouseDiary.cs calls and hands the work to the framework's ZipArchive.
-using System;
 using System.Collections.Generic;
-using System.IO;
 
 namespace System.IO.Compression
 {
