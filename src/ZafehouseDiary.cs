@@ -48,10 +48,11 @@ namespace DiaryEditor
 			
 			public DiaryEntryList DiaryEntries = new DiaryEntryList();
 			public void Dispose() {
-				// Only the single Photo is disposed here; images held in Photos are left alone.
+				// Disposes the single Photo and the images held in Photos.
 				if (this is PhotoDiaryEntry) {
 					PhotoDiaryEntry ped = (PhotoDiaryEntry)this;
 					if (ped.Photo!=null) ped.Photo.Dispose();
+					foreach (Image image in ped.Photos.Values) image.Dispose();
 				}
 			}
         }
@@ -250,8 +251,8 @@ namespace DiaryEditor
         XmlDocument diaryXML = null;
         /// <summary>
         /// Appends to DiaryEntries without clearing, so loading twice gives duplicate days. Zip
-        /// entries are read in directory order; if an image fails after diary.xml was parsed, the
-        /// tree is still built, without the images not yet read.
+        /// entries are read in directory order; if the archive, diary.xml or an image can't be
+        /// read, it throws InvalidDataException and builds no tree.
         /// </summary>
         public void LoadDiary(string fileName) {
             sourceFileName = fileName;
@@ -280,14 +281,16 @@ namespace DiaryEditor
                             } else {
                                 // Every entry other than diary.xml is decoded as an image and
                                 // keyed by its name in the zip. A duplicate name makes Add throw,
-                                // and that is caught below.
-                                photos.Add(entry.FilenameInZip, Image.FromStream(ms));
+                                // and that fails the load below. The image gets its own copy of
+                                // the bytes, as GDI+ reads the stream for as long as the image lives.
+                                photos.Add(entry.FilenameInZip, Image.FromStream(new MemoryStream(ms.ToArray())));
                             }
                         }
                     }
                 }
             } catch (Exception ex) {
                 errString = ex.Message;
+                throw new InvalidDataException(errString, ex);
             }
             if (correct) {
                 XmlElement root = (XmlElement)diaryXML.SelectSingleNode("/diary");
@@ -349,10 +352,11 @@ namespace DiaryEditor
         }
 
         public void SaveDiary() {
-			// The archive is rebuilt from scratch. UpdateDiaryXML has to run before diary.xml is
-			// serialized, because it replaces diaryXML and adds the image files first.
-			if (File.Exists(sourceFileName)) File.Delete(sourceFileName);
-			using (ZipStorer zs = ZipStorer.Create(sourceFileName, "")) {
+			// The archive is rebuilt from scratch beside the original, which it replaces only once
+			// complete. UpdateDiaryXML has to run before diary.xml is serialized, because it
+			// replaces diaryXML and adds the image files first.
+			string newFileName = sourceFileName + ".new";
+			using (ZipStorer zs = ZipStorer.Create(newFileName, "")) {
 				UpdateDiaryXML(zs);
 				
 				using (MemoryStream diaryXMLMS = new MemoryStream()) {
@@ -362,6 +366,8 @@ namespace DiaryEditor
 					zs.AddStream(ZipStorer.Compression.Deflate,"diary.xml",diaryXMLMS,DateTime.Now,"");
 				}
 			}
+			if (File.Exists(sourceFileName)) File.Delete(sourceFileName);
+			File.Move(newFileName, sourceFileName);
         }
 		
 		/// <summary>
@@ -401,8 +407,8 @@ namespace DiaryEditor
 			}
 		}
         public void UpdateDiaryXML(ZipStorer diaryZip = null) {
-			// Blood is taken from the old document before it is replaced, then re-attached after
-			// the days are written.
+			// Blood, where the old document has it, is taken before that is replaced, then
+			// re-attached after the days are written.
 			XmlElement blood = (XmlElement)diaryXML.SelectSingleNode("/diary/Blood");
 			diaryXML = new XmlDocument();
 			diaryXML.AppendChild(diaryXML.CreateXmlDeclaration("1.0","iso-8859-1","yes"));
@@ -505,8 +511,10 @@ namespace DiaryEditor
             }
             // The node belongs to the old document, so it must be imported as a deep copy before
             // it can be appended.
-            XmlNode importedBlood = diaryXML.ImportNode(blood,true);
-            root.AppendChild(importedBlood);
+            if (blood != null) {
+                XmlNode importedBlood = diaryXML.ImportNode(blood,true);
+                root.AppendChild(importedBlood);
+            }
         }
 
         public void Dispose() {

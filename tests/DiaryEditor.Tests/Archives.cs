@@ -64,5 +64,16 @@ namespace DiaryEditor.Tests
 		public static string MakeDiary() {
 			return Make(DiaryXML, "kitchen.png", "a.png", "b.png");
 		}
+
+		/// <summary>
+		/// The diary archive with one more file, broken.png, that is no image.
+		/// </summary>
+		public static string MakeWithBrokenImage() {
+			string path = MakeDiary();
+			using (ZipArchive zip = ZipFile.Open(path, ZipArchiveMode.Update))
+			using (StreamWriter s = new StreamWriter(zip.CreateEntry("broken.png").Open()))
+				s.Write("no png");
+			return path;
+		}
 	}
 }

@@ -54,6 +54,11 @@ namespace DiaryEditor.Tests
 				xml.Load(zip.GetEntry("diary.xml").Open());
 				Assert.Equal("3", xml.SelectSingleNode("/diary/Blood").InnerText);
 			}
+
+			// A diary without Blood saves whole too.
+			path = Archives.Make(Archives.DiaryXML.Replace("<Blood>3</Blood>", ""), "kitchen.png");
+			Load(path).SaveDiary();
+			Assert.Equal(2, Load(path).DiaryEntries.Count);
 		}
 
 		[Fact]
@@ -74,10 +79,15 @@ namespace DiaryEditor.Tests
 
 		[Fact]
 		public void TheWrongFileLoadsNothing() {
+			Assert.Empty(Load(Archives.Make(null, "kitchen.png")).DiaryEntries);
 			string textFile = Path.GetTempFileName();
 			File.WriteAllText(textFile, "no zip");
-			foreach (string path in new[] { Archives.Make(null, "kitchen.png"), textFile })
-				Assert.Empty(Load(path).DiaryEntries);
+			// An image that can't be read fails the load, so no diary is shown without its photos.
+			foreach (string path in new[] { textFile, Archives.MakeWithBrokenImage() }) {
+				ZafehouseDiary diary = new ZafehouseDiary();
+				Assert.Throws<InvalidDataException>(() => diary.LoadDiary(path));
+				Assert.Empty(diary.DiaryEntries);
+			}
 		}
 	}
 }

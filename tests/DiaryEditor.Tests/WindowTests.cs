@@ -92,10 +92,12 @@ namespace DiaryEditor.Tests
 			Main.OpenDiary(Archives.MakeDiary());
 			string textFile = Path.GetTempFileName();
 			File.WriteAllText(textFile, "no zip");
-			Assert.False(Main.OpenDiary(textFile));
-			Assert.Empty(Main.EntryTree.Nodes);
-			Assert.Null(SharedVariables.Diary);
-			Assert.Equal("", HTML);
+			foreach (string path in new[] { textFile, Archives.MakeWithBrokenImage() }) {
+				Assert.False(Main.OpenDiary(path));
+				Assert.Empty(Main.EntryTree.Nodes);
+				Assert.Null(SharedVariables.Diary);
+				Assert.Equal("", HTML);
+			}
 		}
 	}
 }
