@@ -11,6 +11,7 @@ namespace System.IO.Compression
 		public class ZipFileEntry
 		{
 			public string FilenameInZip;
+			internal ZipArchiveEntry Entry;
 		}
 
 		private ZipArchive Archive;
@@ -42,12 +43,12 @@ namespace System.IO.Compression
 		public List<ZipFileEntry> ReadCentralDir() {
 			List<ZipFileEntry> dir = new List<ZipFileEntry>();
 			foreach (ZipArchiveEntry entry in Archive.Entries)
-				dir.Add(new ZipFileEntry { FilenameInZip = entry.FullName });
+				dir.Add(new ZipFileEntry { FilenameInZip = entry.FullName, Entry = entry });
 			return dir;
 		}
 
 		public void ExtractFile(ZipFileEntry entry, Stream destination) {
-			using (Stream s = Archive.GetEntry(entry.FilenameInZip).Open())
+			using (Stream s = entry.Entry.Open())
 				s.CopyTo(destination);
 		}
 
