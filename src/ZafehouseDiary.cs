@@ -455,8 +455,8 @@ namespace DiaryEditor
                                 XmlAttribute imageAssetTag = diaryXML.CreateAttribute("asset_tag");
                                 XmlAttribute imageTag = diaryXML.CreateAttribute("tag");
                                 PhotoDiaryEntry pde = (PhotoDiaryEntry)lde2;
-                                imageInternalType.Value = ((PhotoDiaryEntry)lde2).PhotoType;
-                                image.InnerText = ((PhotoDiaryEntry)lde2).PhotoFileName;
+                                imageInternalType.Value = pde.PhotoType;
+                                image.InnerText = pde.PhotoFileName;
                                 
                                 image.Attributes.Append(imageInternalType);
                                 imageType.Value = pde.PhotoOtherType;
@@ -470,19 +470,19 @@ namespace DiaryEditor
                                 // A single Photo takes precedence and Photos is then ignored. The
                                 // image is re-encoded as PNG under its file name, whatever that
                                 // name's extension is.
-                                if (((PhotoDiaryEntry)lde2).Photo != null) {
+                                if (pde.Photo != null) {
                                     if (diaryZip != null) {
                                         using (MemoryStream ms = new MemoryStream()) {
-                                            ((PhotoDiaryEntry)lde2).Photo.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+                                            pde.Photo.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
                                             ms.Flush();
                                             ms.Position = 0;
                                             diaryZip.AddStream(ZipStorer.Compression.Deflate, image.InnerText, ms, DateTime.Now, "");
                                         }
                                     }
-                                } else if (((PhotoDiaryEntry)lde2).Photos.Count > 0) {
+                                } else if (pde.Photos.Count > 0) {
                                     int index = 1;
                                     image.InnerText = "";
-                                    foreach (KeyValuePair<string, Image> kvp in ((PhotoDiaryEntry)lde2).Photos) {
+                                    foreach (KeyValuePair<string, Image> kvp in pde.Photos) {
                                         image.InnerText = image.InnerText + kvp.Key + ",";
                                         if (diaryZip != null) {
                                             using (MemoryStream ms = new MemoryStream()) {
