@@ -442,19 +442,19 @@ namespace DiaryEditor
                         location.Attributes.Append(idA);
                         entry.AppendChild(location);
 						
-                        foreach (DiaryEntry lde2 in lde.DiaryEntries) {
-                            if (lde2 is TextDiaryEntry) {
+                        foreach (DiaryEntry textOrPhoto in lde.DiaryEntries) {
+                            if (textOrPhoto is TextDiaryEntry) {
                                 XmlElement text = diaryXML.CreateElement("text");
-                                text.InnerText = ((TextDiaryEntry)lde2).Text;
+                                text.InnerText = ((TextDiaryEntry)textOrPhoto).Text;
                                 location.AppendChild(text);
-                            } else if (lde2 is PhotoDiaryEntry) {
+                            } else if (textOrPhoto is PhotoDiaryEntry) {
                                 XmlElement image = diaryXML.CreateElement("image");
                                 // All four attributes are always written, even when empty.
                                 XmlAttribute imageType = diaryXML.CreateAttribute("type");
                                 XmlAttribute imageInternalType = diaryXML.CreateAttribute("internaltype");
                                 XmlAttribute imageAssetTag = diaryXML.CreateAttribute("asset_tag");
                                 XmlAttribute imageTag = diaryXML.CreateAttribute("tag");
-                                PhotoDiaryEntry pde = (PhotoDiaryEntry)lde2;
+                                PhotoDiaryEntry pde = (PhotoDiaryEntry)textOrPhoto;
                                 imageInternalType.Value = pde.PhotoType;
                                 image.InnerText = pde.PhotoFileName;
                                 
