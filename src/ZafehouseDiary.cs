@@ -299,10 +299,10 @@ namespace DiaryEditor
                         DayDiaryEntry dide = new DayDiaryEntry(DiaryEntries, day.Attributes["id"].Value);
                         // Each child of a day is taken as an entry whose first time child gives
                         // the time; the child's own name is not checked.
-                        foreach (XmlElement time in day.ChildNodes) {
-                            XmlElement timeNode = (XmlElement)time.SelectSingleNode("time");
+                        foreach (XmlElement entry in day.ChildNodes) {
+                            XmlElement timeNode = (XmlElement)entry.SelectSingleNode("time");
                             TimeDiaryEntry tide = new TimeDiaryEntry(dide.DiaryEntries, timeNode.InnerText);
-                            foreach (XmlElement location in time.SelectNodes("location")) {
+                            foreach (XmlElement location in entry.SelectNodes("location")) {
                                 LocationDiaryEntry lide = new LocationDiaryEntry(tide.DiaryEntries, location.Attributes["id"].Value);
                                 foreach (XmlElement imageOrText in location.ChildNodes) {
                                     // Image elements without internaltype are skipped and not
