@@ -259,7 +259,6 @@ namespace DiaryEditor
             bool correct = false;
             Dictionary<string, Image> photos = new Dictionary<string,Image>();
 
-            string errString = "";
             try {
                 using (ZipStorer zs = ZipStorer.Open(fileName, FileAccess.Read)) {
                     List<ZipStorer.ZipFileEntry> dir = zs.ReadCentralDir();
@@ -289,8 +288,7 @@ namespace DiaryEditor
                     }
                 }
             } catch (Exception ex) {
-                errString = ex.Message;
-                throw new InvalidDataException(errString, ex);
+                throw new InvalidDataException(ex.Message, ex);
             }
             if (correct) {
                 XmlElement root = (XmlElement)diaryXML.SelectSingleNode("/diary");
@@ -327,7 +325,7 @@ namespace DiaryEditor
                                             // The file name is still kept and written back on
                                             // save, but no image file is written for it.
                                             if (photos.ContainsKey(imageOrText.InnerText)) image = photos[imageOrText.InnerText];
-                                            PhotoDiaryEntry pide = new PhotoDiaryEntry(lide.DiaryEntries, image, imageOrText.InnerText, type, otherType, assetTag, tag);
+                                            new PhotoDiaryEntry(lide.DiaryEntries, image, imageOrText.InnerText, type, otherType, assetTag, tag);
                                         } else {
                                             Dictionary<string, Image> imageList = new Dictionary<string, Image>();
                                             foreach (string imageFileName in imageFileNames) {
@@ -337,10 +335,10 @@ namespace DiaryEditor
                                                     if (photos.ContainsKey(imageFileName)) imageList.Add(imageFileName, photos[imageFileName]);
                                                 }
                                             }
-                                            PhotoDiaryEntry pide = new PhotoDiaryEntry(lide.DiaryEntries, imageList, type, otherType, assetTag, tag);
+                                            new PhotoDiaryEntry(lide.DiaryEntries, imageList, type, otherType, assetTag, tag);
                                         }
                                     } else if (imageOrText.Name == "text") {
-                                        TextDiaryEntry txde = new TextDiaryEntry(lide.DiaryEntries, imageOrText.InnerText);
+                                        new TextDiaryEntry(lide.DiaryEntries, imageOrText.InnerText);
                                     }
                                 }
                             }
