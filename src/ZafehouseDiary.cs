@@ -40,10 +40,10 @@ namespace DiaryEditor
 			/// builds days holding only times and times holding only locations.
 			/// </summary>
 			public List<T> GetDiaryEntries<T>() {
-				List<T> rez = new List<T>();
+				List<T> result = new List<T>();
 				foreach (IDiaryEntry de in DiaryEntries)
-					rez.Add((T)de);
-				return rez;
+					result.Add((T)de);
+				return result;
 			}
 			
 			public DiaryEntryList DiaryEntries = new DiaryEntryList();
